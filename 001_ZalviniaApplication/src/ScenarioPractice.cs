@@ -1,0 +1,60 @@
+using System.Collections.Concurrent;
+using Zalvinia.Domain;
+
+namespace Zalvinia.Application;
+
+public static class ScenarioPractice
+{
+    /// <summary>
+    /// Build assumes ten exercises per stage across six stages. Changing this value without
+    /// changing the stage arithmetic and the per-stage target arrays in Build will index past their
+    /// six entries.
+    /// </summary>
+    public const int ExercisesPerTopic = 60;
+    /// <summary>
+    /// Holds one generated list per topic id. Entries are read-only and never evicted, so each
+    /// topic is generated at most once per process apart from concurrent races.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, IReadOnlyList<Lesson>> Cache = new();
+    private static readonly string[] Names = ["Mira", "Arun", "Elena", "Jonah", "Priya", "Nadia", "Owen", "Leila", "Iris", "Theo", "Asha", "Sam"];
+    private static readonly string[] Tasks = ["compare the original and revised records", "verify each assumption against the source", "explain the result in plain language", "list the unresolved questions", "record the reason for the decision", "check the sequence with a second reviewer", "identify the smallest useful next step", "prepare an accessible summary", "test the proposed alternative", "separate observations from interpretations", "document the acceptance criteria", "review the evidence before approval"];
+    /// <summary>
+    /// Ids must be unique and contain no '-', because Find splits exercise ids on '-' and expects
+    /// exactly three pieces.
+    /// </summary>
+    public static IReadOnlyList<ScenarioTopic> Topics { get; } = Array.AsReadOnly(new[]{new ScenarioTopic("space","Mission control","planet","Plan an observatory mission and explain what its measurements can tell us.",["observatory","orbit","telemetry","spectrum","trajectory","instrument","radiation","signal","calibration","exposure","module","telescope"]),new ScenarioTopic("nature","Wildlife journal","leaf","Record a habitat survey without confusing a single observation with a general conclusion.",["habitat","wetland","migration","transect","species","canopy","pollinator","shoreline","estuary","seedling","biodiversity","season"]),new ScenarioTopic("design","Design workshop","edit","Turn an unclear interface into a sequence of understandable decisions.",["prototype","contrast","hierarchy","navigation","alignment","feedback","interaction","accessibility","spacing","label","selection","layout"]),new ScenarioTopic("library","Community library","book","Coordinate a library event, preserve useful records and welcome different readers.",["catalogue","archive","edition","reference","workshop","collection","volunteer","reservation","reader","index","annotation","access"]),new ScenarioTopic("science","Research notebook","target","Describe an experiment, its controls and the uncertainty in its result.",["hypothesis","variable","control","replicate","sample","measurement","uncertainty","protocol","evidence","baseline","instrument","analysis"]),new ScenarioTopic("travel","Journey planner","flag","Prepare clear itineraries, handovers and alternatives for a fictional journey.",["itinerary","platform","connection","departure","arrival","reservation","route","transfer","timetable","luggage","passenger","destination"]),new ScenarioTopic("kitchen","Recipe laboratory","timer","Keep a practical recipe consistent as quantities, timing and preparation change.",["ingredient","portion","temperature","texture","mixture","preparation","measurement","sequence","substitute","utensil","recipe","timing"]),new ScenarioTopic("history","Archive detective","search","Compare records, distinguish a source from an interpretation and explain missing evidence.",["manuscript","chronology","provenance","transcription","catalogue","witness","context","restoration","record","date","archive","interpretation"]),new ScenarioTopic("engineering","Engineering desk","settings","Explain requirements, test a proposed change and hand over a reproducible result.",["constraint","tolerance","specification","interface","verification","component","assembly","revision","failure","load","inspection","reliability"]),new ScenarioTopic("business","Project newsroom","briefcase","Write useful updates that give each action an owner, a date and a clear acceptance condition.",["milestone","stakeholder","proposal","estimate","dependency","handover","decision","priority","acceptance","schedule","outcome","review"]),new ScenarioTopic("digital","Digital craft","keyboard","Work through readable code notes, structured records and thoughtful technical explanations.",["function","identifier","configuration","validation","iteration","exception","parameter","document","schema","query","encoding","revision"]),new ScenarioTopic("culture","Festival studio","sparkles","Organize a fictional exhibition with clear invitations, schedules and practical accessibility notes.",["exhibition","rehearsal","programme","curator","installation","audience","venue","invitation","performance","caption","interpretation","schedule"])});
+    /// <summary>
+    /// Unknown topic ids throw before the cache is touched, so no empty entry is ever stored for
+    /// them. GetOrAdd may run Build more than once under contention, but generation is
+    /// deterministic, so whichever result is kept is identical.
+    /// </summary>
+    public static IReadOnlyList<Lesson> ForTopic(string id) { var topic = Topics.FirstOrDefault(x => x.Id == id) ?? throw new ArgumentException("Choose a practice topic."); return Cache.GetOrAdd(id, _ => Build(topic)); }
+    /// <summary>
+    /// Units is indexed by stage number, so entry 0 is the catch-all and stages 1-6 map directly to
+    /// entries 1-6. Build reads Units[unit] with unit in 1..6, so this order must stay aligned with
+    /// the stage arithmetic.
+    /// </summary>
+    public static IReadOnlyList<TrainingUnit> Units { get; } = Array.AsReadOnly(new[]{new TrainingUnit(0,"All document forms",""),new TrainingUnit(1,"Vocabulary and observation","Word shapes"),new TrainingUnit(2,"Clear correspondence","Sentences and punctuation"),new TrainingUnit(3,"Action checklists","Multiline precision"),new TrainingUnit(4,"Structured records","Numbers and data"),new TrainingUnit(5,"Decision reports","Paragraph flow"),new TrainingUnit(6,"Mixed-work challenge","Advanced transfer")});
+    /// <summary>
+    /// Returns null instead of throwing for any malformed id, such as a missing prefix, a
+    /// non-numeric or out-of-range number, or an unknown topic, so callers can probe arbitrary ids.
+    /// Only canonical ids match. "scenario-space-7" parses to number 7, but the stored id is
+    /// "scenario-space-007", so the final comparison rejects it.
+    /// </summary>
+    internal static Lesson? Find(string id) { var pieces = id.Split('-'); if (pieces.Length != 3 || pieces[0] != "scenario" || !int.TryParse(pieces[2], out var number) || number < 1 || number > ExercisesPerTopic || !Topics.Any(x => x.Id == pieces[1])) return null; var lesson = ForTopic(pieces[1])[number - 1]; return lesson.Id == id ? lesson : null; }
+    /// <summary>
+    /// Build regenerates the same set every time because each exercise seeds its Sequence from its
+    /// own id, so ids stay stable lookup keys. Exercises 1-10 are stage 1, 11-20 stage 2, and so on
+    /// to 51-60 as stage 6. Bodies must be distinct within a topic: a repeat redraws from the same
+    /// sequence, and more than 30 redraws throws. Speed is in words per minute at five characters a
+    /// word, so a 600-character body at 45 wpm gets ceil(600 / 225) = 3 minutes, never less than 1.
+    /// Stages 4 and up require 98 accuracy instead of 95, every tenth exercise is an assessment,
+    /// and the key word cycles through the vocabulary by index, so topics need a non-empty
+    /// vocabulary.
+    /// </summary>
+    private static IReadOnlyList<Lesson> Build(ScenarioTopic topic) { var lessons = new List<Lesson>(); var seen = new HashSet<string>(); for (var index = 1; index <= ExercisesPerTopic; index++) { var unit = (index - 1) / 10 + 1; var lessonId = $"scenario-{topic.Id}-{index:000}"; var random = new ExerciseCatalog.Sequence(lessonId); string body; var attempts = 0; do { var owner=random.Pick(Names); var reviewer=random.Pick(Names); var term=random.Pick(topic.Vocabulary); var detail=random.Pick(topic.Vocabulary); var task=random.Pick(Tasks); var purpose=$"{owner} is reviewing the {term} notes with {reviewer}. Their next step is to {task}."; var count=random.Next(40)+8; var date=$"{2026+random.Next(4)}-{random.Next(12)+1:00}-{random.Next(28)+1:00}"; var evidence=$"The team will compare {count} examples before accepting the change. A useful record explains the source, the limits of the evidence, and the next decision. If the result differs from the baseline, preserve both versions and explain the difference."; body = unit switch { 1 => string.Join(' ', Enumerable.Range(0,48).Select(_=>random.Pick(topic.Vocabulary)))+"\n\n"+purpose, 2 => $"Subject: {topic.Name} - {term} review\n\nHello {reviewer},\n\n{topic.Introduction} {purpose}\n\nPlease bring the {detail} record on {date}. Check the dates, the labels, and the meaning of each measurement. {evidence}\n\nThank you,\n{owner}", 3 => $"{topic.Name}: {term} checklist\n\n1. Read the original {detail} record.\n2. {char.ToUpperInvariant(task[0])}{task[1..]}.\n3. Ask {reviewer} to check {count} examples.\n4. Record uncertainties before approval.\n5. Schedule the follow-up for {date}.\n\nOwner: {owner}\nCompletion condition: evidence attached, changes explained, and review recorded.", 4 => "date,owner,category,reference,quantity,value,status\n"+string.Join('\n',Enumerable.Range(0,12).Select(_=>$"{date},{random.Pick(Names)},{random.Pick(topic.Vocabulary)},REF-{random.Next(90000)+10000},{random.Next(90)+1},{random.Next(900)}.{random.Next(100):00},{random.Pick(new[]{"OPEN","REVIEW","READY"})}")), 5 => $"{topic.Name}: a decision about {term}\n\n{topic.Introduction} {purpose}\n\n{evidence}\n\nThe strongest alternative deserves the same careful attention as the preferred option. {reviewer} will check the {detail} evidence, while {owner} records the reason for accepting or rejecting it. The review is scheduled for {date}; the date is a checkpoint, not a substitute for a sound result.\n\nThe final summary should be clear enough for another person to continue the work without relying on an unwritten assumption.", _ => $"## {topic.Name}: {term}\n\n{purpose} {evidence}\n\n{{\n  \"category\": \"{term}\",\n  \"owner\": \"{owner}\",\n  \"reviewDate\": \"{date}\",\n  \"sampleCount\": {count},\n  \"checks\": [\"source\", \"accuracy\", \"clarity\"],\n  \"approved\": false\n}}\n\n- [ ] Compare the {detail} source.\n- [ ] Ask {reviewer} to confirm the interpretation.\n- [ ] Record the decision and its limits." }; if (++attempts > 30) throw new InvalidOperationException("Scenario content was not distinct."); } while (!seen.Add(body)); var target = new[]{4,5,8,10,11,12}[unit-1]; var speed = new[]{30d,35d,45d,40d,65d,55d}[unit-1]; lessons.Add(new Lesson(lessonId, "Scenario studio", $"{topic.Name} · {Units[unit].Name} · {(index - 1) % 10 + 1:00}", topic.Introduction, body, topic.Vocabulary[(index - 1) % topic.Vocabulary.Length], Math.Max(1, (int)Math.Ceiling(body.Length / (speed * 5.0))), index, unit >= 4 ? 98 : 95, speed, target, "Scenario", index % 10 == 0 ? "Assessment" : "Applied practice", unit, (index - 1) % 10 + 1, "all", "Read the purpose first. Keep punctuation, line breaks and identifiers exact. Let the live hand coach guide each reach; prioritize accuracy before pace.", topic.Id)); } return lessons.AsReadOnly(); }
+}
+public sealed record TrainingLevel(int Number,string Name,string Description,string Icon,int TargetWpm,double TargetAccuracy,string Focus){public string Label=>$"Level {Number:00} · {Name}";}
+public sealed record TrainingUnit(int Number,string Name,string Skill);
+public sealed record TrainingProgress(int Completed,int Total,int AssessmentsPassed,int AssessmentsTotal,double Percent);
+public sealed record ReviewItem(Lesson Lesson,string Reason);

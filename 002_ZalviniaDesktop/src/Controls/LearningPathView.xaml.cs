@@ -1,0 +1,19 @@
+namespace Zalvinia.Desktop.Controls;
+
+using System.Windows;
+using System.Windows.Controls;
+using Zalvinia.Application;
+using Zalvinia.Desktop.ViewModels;
+using Zalvinia.Domain;
+
+/// <summary>
+/// Learning route surface: training level, scenario topic, unit, progress and
+/// kind pickers, with a collapsible level explorer for the full route.
+/// </summary>
+public partial class LearningPathView : UserControl
+{
+    /// <summary>
+    /// All content and bindings come from the XAML; the code-behind only loads it.
+    /// </summary>
+    public LearningPathView() { InitializeComponent(); }
+}

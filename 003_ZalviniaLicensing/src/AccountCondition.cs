@@ -1,0 +1,3 @@
+namespace Zalvinia.Licensing;
+
+public enum AccountCondition { Missing, Verified, Expired, Invalid, ClockRollback }
