@@ -28,10 +28,10 @@ public static class KeyGuidanceCatalog
             // Row and column stay -1 when the key is absent from every row, which falls through to
             // the home-row wording and skips the along-the-row hints.
             for (var i = 0; i < rows.Length; i++) { var j = Array.IndexOf(rows[i], baseKey); if (j >= 0) { (row, column) = (i, j); break; } }
-            // Mirrors the key's column to its home-row index: a left-hand column c lands on c+1
-            // (capped at 4), a right-hand column c on 10-c (with c capped at 3), so right index
+            // Maps the key's finger to its home-row index: a left-hand finger f lands on f+1
+            // (capped at 4), a right-hand finger f on 10-f (with f capped at 3), so right index
             // (3) lands on 7 and right pinky (0) on 10.
-            var mirrored = p.Hand == "Left" ? Math.Min(p.Column + 1, 4) : 10 - Math.Min(p.Column, 3);
+            var mirrored = p.Hand == "Left" ? Math.Min(p.Finger + 1, 4) : 10 - Math.Min(p.Finger, 3);
             var anchorArea = p.Hand is "Left" or "Right";
             // Keys outside the left or right hand, or whose mirrored index runs past the home row,
             // get no anchor, and their hint ends with a plain period.
@@ -49,8 +49,8 @@ public static class KeyGuidanceCatalog
                 character,
                 baseKey is "⌫" ? "Backspace" : baseKey is "Enter" ? "\n" : baseKey is "Tab" ? "\t" : baseKey,
                 p.Hand,
-                p.Column,
-                FingerNames[p.Column],
+                p.Finger,
+                FingerNames[p.Finger],
                 anchor,
                 also + (anchor is null ? "." : ", then return to " + anchor.ToUpperInvariant() + "."),
                 shiftHand);

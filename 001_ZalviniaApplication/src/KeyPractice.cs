@@ -76,8 +76,8 @@ public static class KeyPractice
                     var another = rng.Pick(symbols);
                     words.Add(level switch
                     {
-                        0 => i % 3 switch { 0 => key + other + key, 1 => other + key, _ => key + key + other },
-                        1 => i % 3 switch { 0 => key + other + another + key, 1 => other + key + another + key, _ => key + another + key + other },
+                        0 => (i % 3) switch { 0 => key + other + key, 1 => other + key, _ => key + key + other },
+                        1 => (i % 3) switch { 0 => key + other + another + key, 1 => other + key + another + key, _ => key + another + key + other },
                         _ => string.Concat(Enumerable.Range(0, 6 + rng.Next(4)).Select(j => j % 2 == 0 ? key : rng.Pick(symbols))),
                     });
                 }

@@ -108,7 +108,7 @@ public sealed class AccountClient : IDisposable
     public async Task<AccountChallenge> ChallengeAsync(string email,string device,LicenseUse use,string agreement,bool accepted,CancellationToken ct=default)
     {
         email=AccountProtocol.NormalizeEmail(email);
-        if(!LicenseTokens.IsHash(device)||use is not (LicenseUse.Personal or LicenseUse.Business)||!accepted||agreement.Length>64)
+        if(!LicenseTokens.IsHash(device)||use is not (LicenseUse.PersonalNonCommercial or LicenseUse.Commercial)||!accepted||agreement.Length>64)
             throw new FormatException("Choose intended use and accept the software agreements before requesting a verification code.");
         // accept is always sent as true because the guard above refuses any call where accepted is
         // false.

@@ -26,7 +26,7 @@ public sealed record AccountClaims(
             AccountProtocol.NormalizeEmail(Email) != Email ||
             Device != device ||
             !LicenseTokens.IsHash(Device) ||
-            IntendedUse is not (LicenseUse.Personal or LicenseUse.Commercial) ||
+            IntendedUse is not (LicenseUse.PersonalNonCommercial or LicenseUse.Commercial) ||
             AgreementVersion != agreement ||
             IssuedUtc.Offset != TimeSpan.Zero ||
             ExpiresUtc.Offset != TimeSpan.Zero ||
@@ -143,8 +143,8 @@ public static class AccountProtocol
             return new LicenseEvaluation(LicenseCondition.Unverified, license.Claims,
                 "Sign in with your verified Zalvinia account to continue. Saved-data review and recovery remain available.", null);
         }
-        // A trial licence is never enough for commercial use.
-        if (account.IntendedUse == LicenseUse.Commercial && license.Condition == LicenseCondition.Trial)
+        // Personal Free is never enough for commercial use.
+        if (account.IntendedUse == LicenseUse.Commercial && license.Condition == LicenseCondition.PersonalFree)
         {
             return new LicenseEvaluation(LicenseCondition.Invalid, license.Claims,
                 "Commercial or organizational use requires an active commercial trial, annual subscription or perpetual license.", null);

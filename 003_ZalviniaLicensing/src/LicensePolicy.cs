@@ -5,7 +5,7 @@ namespace Zalvinia.Licensing;
 public enum LicenseCondition
 {
     PersonalFree, Active, Missing, Invalid, NotStarted, Expired, Revoked, ClockRollback,
-    AgreementRequired
+    AgreementRequired, Unverified
 }
 
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
@@ -37,7 +37,7 @@ public sealed record LicenseEvaluation(LicenseCondition Condition, LicenseClaims
     /// never unlocks paid features.
     /// </summary>
     public bool Allows(LicensedFeature feature) =>
-        Condition == LicenseCondition.Active && Claims?.Plan is not LicensePlan.Personal
+        Condition == LicenseCondition.Active && Claims?.Plan is not LicensePlan.PersonalFree
         && Claims?.Features.Contains(feature) == true;
 }
 
@@ -50,7 +50,7 @@ public static class LicensePolicy
     {
         // Agreement and use choice are checked before anything else, so even a valid licence is
         // unusable until both are set.
-        if (!accepted || use == LicenseUse.Unset)
+        if (!accepted || use == LicenseUse.Undeclared)
             return new(LicenseCondition.AgreementRequired, claims,
                 "Read and accept the EULA and choose your intended use.");
         if (claims is null)
@@ -71,7 +71,7 @@ public static class LicensePolicy
 
         // A personal plan ends evaluation here, so rollback, start and expiry checks never apply
         // to it.
-        if (claims.Plan == LicensePlan.Personal)
+        if (claims.Plan == LicensePlan.PersonalFree)
             return use == LicenseUse.PersonalNonCommercial
                 ? new(LicenseCondition.PersonalFree, claims, "Personal Free · individual, non-commercial use forever.")
                 : new(LicenseCondition.Missing, claims, "A personal license does not permit commercial use.");

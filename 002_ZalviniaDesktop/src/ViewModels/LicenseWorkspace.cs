@@ -180,9 +180,9 @@ public sealed class LicenseWorkspace : Observable, IDisposable
     }
 
     /// <summary>
-    /// Anything other than the second entry in Uses maps to Learner.
+    /// Anything other than the second entry in Uses maps to PersonalNonCommercial.
     /// </summary>
-    private LicenseUse DeclaredUse => IntendedUse == Uses[1] ? LicenseUse.Commercial : LicenseUse.Learner;
+    private LicenseUse DeclaredUse => IntendedUse == Uses[1] ? LicenseUse.Commercial : LicenseUse.PersonalNonCommercial;
 
     private async Task RequestCode()
     {
