@@ -279,7 +279,7 @@ public sealed class MainViewModel : Observable
         var focus = mode == "finger" ? KeyboardCatalog.FingerKeys(ChosenLayout, Finger.Number) : null;
         if (mode is "weak" or "adaptive")
         {
-            var analysis = await store.Overview(profileId: Data!.Profile.Id, filter: new HistoryFilter(0, "keyboard", ChosenLayout));
+            var analysis = await store.Overview("device", profileId: Data!.Profile.Id, filter: new HistoryFilter(0, "keyboard", ChosenLayout));
             // Weak-key focus: up to five keys with at least 3 attempts and at least one error, in
             // the order the overview returns them; with none, focus is an empty string.
             focus = string.Concat(analysis.Keys.Where(x => x.Attempts >= 3 && x.Errors > 0).Take(5).Select(x => x.Key));
@@ -694,7 +694,7 @@ public sealed class MainViewModel : Observable
         Reviews.Clear();
         foreach (var item in TrainingLevels.Review(layoutLessons, Data?.Sessions.Where(
             x => x.Layout == ChosenLayout && x.InputKind == "keyboard").ToArray() ?? [],
-            SelectedTrainingLevel, passed: passed))
+            SelectedTrainingLevel, completed: passed))
             Reviews.Add(new(new(item.Lesson, "Review"), item.Reason));
         LevelCards.Clear();
         foreach (var tier in TrainingLevels.All)
@@ -746,8 +746,8 @@ public sealed class MainViewModel : Observable
     {
         if (Data is null) return;
         var filter = new HistoryFilter(ReportDays, "keyboard", ReportLayout);
-        Report = await store.Overview(profileId: Data.Profile.Id, filter: filter);
-        var page = await store.History(profileId: Data.Profile.Id, filter: filter, page: reportPage);
+        Report = await store.Overview("device", profileId: Data.Profile.Id, filter: filter);
+        var page = await store.History("device", profileId: Data.Profile.Id, filter: filter, page: reportPage);
         HistoryTotal = page.Total;
         History.Clear();
         foreach (var session in page.Items) History.Add(session);
