@@ -16,9 +16,10 @@ public sealed record AccountEvaluation(AccountCondition Condition, AccountClaims
 public sealed class AccountLocalSession(string folder, AccountClient client, IReadOnlyList<LicensePublicKey> keys, string device, string agreement)
 {
     private const string CredentialName = "account.json";
+    private static readonly AccountEvaluation NoAccount = new(AccountCondition.Missing, null, "No verified account is signed in.");
     private AccountCredential? credential;
 
-    public AccountEvaluation Current { get; private set; } = new(AccountCondition.Missing, null, "No verified account is signed in.");
+    public AccountEvaluation Current { get; private set; } = NoAccount;
 
     public Task<AccountEvaluation> LoadAsync() => Task.Run(() =>
     {
@@ -87,7 +88,7 @@ public sealed class AccountLocalSession(string folder, AccountClient client, IRe
 
     private AccountEvaluation Evaluate(AccountCredential? value)
     {
-        if (value is null) return new(AccountCondition.Missing, null, "No verified account is signed in.");
+        if (value is null) return NoAccount;
         var now = DateTimeOffset.UtcNow;
         try
         {

@@ -16,11 +16,13 @@ public sealed class LicenseLocalStore
 
     private readonly IReadOnlyList<LicensePublicKey> issuerKeys;
     private readonly string folder;
+    private readonly string statePath;
 
     public LicenseLocalStore(IReadOnlyList<LicensePublicKey> issuerKeys, string folder)
     {
         this.issuerKeys = issuerKeys;
         this.folder = Path.GetFullPath(folder);
+        statePath = Path.Combine(this.folder, StateName);
         Directory.CreateDirectory(this.folder);
         using (ExclusiveFileLock.Acquire(Path.Combine(this.folder, InstalledApplicationLease.LockName), TimeSpan.FromSeconds(10)))
         {
@@ -111,14 +113,12 @@ public sealed class LicenseLocalStore
 
     private State Read()
     {
-        var path = Path.Combine(folder, StateName);
-        return File.Exists(path) ? LicenseTokens.StrictRead<State>(File.ReadAllBytes(path)) : new(LicenseUse.Undeclared, null, null, 0, null, null);
+        return File.Exists(statePath) ? LicenseTokens.StrictRead<State>(File.ReadAllBytes(statePath)) : new(LicenseUse.Undeclared, null, null, 0, null, null);
     }
 
     private void Write(State state)
     {
-        var path = Path.Combine(folder, StateName);
-        File.WriteAllBytes(path + ".tmp", JsonSerializer.SerializeToUtf8Bytes(state, LicenseTokens.Json));
-        File.Move(path + ".tmp", path, true);
+        File.WriteAllBytes(statePath + ".tmp", JsonSerializer.SerializeToUtf8Bytes(state, LicenseTokens.Json));
+        File.Move(statePath + ".tmp", statePath, true);
     }
 }

@@ -233,7 +233,7 @@ public sealed class LicensingTests : IDisposable
     public void GateNeedsAnAccountAndMatchesLinkedLicences()
     {
         var now = DateTimeOffset.UtcNow;
-        var account = LicenseTokens.StrictRead<AccountClaims>(Convert.FromBase64String(PadBase64(Issuer.Credential(Device, "a", LicenseUse.Commercial).AccountProof.Split('.')[1])));
+        var account = LicenseTokens.Verify<AccountClaims>(Issuer.Credential(Device, "a", LicenseUse.Commercial).AccountProof, Issuer.Trust, "ZALVINIA-ACCOUNT");
         var free = new LicenseEvaluation(LicenseCondition.PersonalFree, null, "free");
         Assert.Equal(LicenseCondition.Unverified, AccountProtocol.Gate(free, null, now).Condition);
         Assert.Equal(LicenseCondition.Unverified, AccountProtocol.Gate(free, account, now.AddHours(2)).Condition);
@@ -244,8 +244,6 @@ public sealed class LicensingTests : IDisposable
         Assert.Contains("different", AccountProtocol.Gate(active with { AccountId = Guid.NewGuid() }, account, now).Message);
         Assert.Contains("Link", AccountProtocol.Gate(active with { AccountId = null }, account, now).Message);
     }
-
-    private static string PadBase64(string value) => value.Replace('-', '+').Replace('_', '/') + new string('=', (4 - value.Length % 4) % 4);
 
     [Fact]
     public async Task SessionGoesStaleAndDetectsClockRollback()
