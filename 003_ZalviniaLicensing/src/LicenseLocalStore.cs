@@ -6,13 +6,13 @@ namespace Zalvinia.Licensing;
 
 /// <summary>
 /// This installation's licence state: its device hash, the accepted agreement and intended use,
-/// the imported activation and revocations, and the highest time and revision seen.
+/// the imported activation and revocations, and the highest time and each family's highest revision seen.
 /// </summary>
 public sealed class LicenseLocalStore
 {
     private const string StateName = "license.json";
     private sealed record InstallMarker(int Version, string Device);
-    private sealed record State(LicenseUse Use, string? Agreement, DateTimeOffset? HighestUtc, int HighestRevision, string? Activation, string? Revocations);
+    private sealed record State(LicenseUse Use, string? Agreement, DateTimeOffset? HighestUtc, Dictionary<Guid, int> HighestRevisions, string? Activation, string? Revocations);
 
     private readonly IReadOnlyList<LicensePublicKey> issuerKeys;
     private readonly string folder;
@@ -58,13 +58,13 @@ public sealed class LicenseLocalStore
         LicenseClaims? claims = null; Guid? accountId = null;
         if (state.Activation is not null)
         {
-            try { (claims, accountId) = Verify(LicenseTokens.StrictRead<LicenseActivation>(Encoding.UTF8.GetBytes(state.Activation)), now); }
+            try { (claims, accountId) = Verify(state.Activation, now); }
             catch (Exception error) when (error is InvalidDataException or CryptographicException or FormatException or JsonException)
             { return new(LicenseCondition.Invalid, null, error.Message); }
         }
         HashSet<Guid> revoked = state.Revocations is null ? [] : [.. ReadRevocations(state.Revocations).Families];
         var evaluation = LicensePolicy.Evaluate(claims, state.Use, state.Agreement == LegalDocuments.AgreementDigest, Device, now,
-            state.HighestUtc, state.HighestRevision, revoked);
+            state.HighestUtc, claims is null ? 0 : state.HighestRevisions.GetValueOrDefault(claims.Family), revoked);
         if (state.HighestUtc is null || now > state.HighestUtc) Write(state with { HighestUtc = now });
         return evaluation with { AccountId = accountId };
     }
@@ -76,12 +76,14 @@ public sealed class LicenseLocalStore
         return request;
     }
 
-    /// <summary>Keeps an activation whose licence and account link verify and belong to this device.</summary>
+    /// <summary>Keeps an activation, or a bare signed licence, that verifies and belongs to this device.</summary>
     public void ImportActivation(string content)
     {
-        var (claims, _) = Verify(LicenseTokens.StrictRead<LicenseActivation>(Encoding.UTF8.GetBytes(content)), DateTimeOffset.UtcNow);
+        var token = content.Trim();
+        var (claims, _) = Verify(token, DateTimeOffset.UtcNow);
         var state = Read();
-        Write(state with { Activation = content, HighestRevision = Math.Max(state.HighestRevision, claims.Revision) });
+        state.HighestRevisions[claims.Family] = Math.Max(state.HighestRevisions.GetValueOrDefault(claims.Family), claims.Revision);
+        Write(state with { Activation = token });
     }
 
     /// <summary>Keeps a signed revocation list that is newer than the one already kept.</summary>
@@ -95,13 +97,15 @@ public sealed class LicenseLocalStore
         Write(state with { Revocations = token });
     }
 
-    private (LicenseClaims Claims, Guid AccountId) Verify(LicenseActivation activation, DateTimeOffset now)
+    /// <summary>Reads an account-linked activation JSON, or a bare licence token that links no account.</summary>
+    private (LicenseClaims Claims, Guid? AccountId) Verify(string content, DateTimeOffset now)
     {
-        activation.Validate();
-        var claims = LicenseTokens.Verify<LicenseClaims>(activation.License, issuerKeys, "ZALVINIA-LICENSE");
+        var activation = content.StartsWith('{') ? LicenseTokens.StrictRead<LicenseActivation>(Encoding.UTF8.GetBytes(content)) : null;
+        activation?.Validate();
+        var claims = LicenseTokens.Verify<LicenseClaims>(activation?.License ?? content, issuerKeys, "ZALVINIA-LICENSE");
         claims.Validate();
         if (claims.Device != Device) throw new InvalidDataException("This activation belongs to another device.");
-        return (claims, LicenseAccountLink.Verify(activation.AccountLink, issuerKeys, claims, now).AccountId);
+        return (claims, activation is null ? null : LicenseAccountLink.Verify(activation.AccountLink, issuerKeys, claims, now).AccountId);
     }
 
     private LicenseRevocations ReadRevocations(string token)
@@ -113,7 +117,7 @@ public sealed class LicenseLocalStore
 
     private State Read()
     {
-        return File.Exists(statePath) ? LicenseTokens.StrictRead<State>(File.ReadAllBytes(statePath)) : new(LicenseUse.Undeclared, null, null, 0, null, null);
+        return File.Exists(statePath) ? LicenseTokens.StrictRead<State>(File.ReadAllBytes(statePath)) : new(LicenseUse.Undeclared, null, null, [], null, null);
     }
 
     private void Write(State state)

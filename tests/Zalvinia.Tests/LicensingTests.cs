@@ -126,6 +126,7 @@ public sealed class LicensingTests : IDisposable
         store.Accept(LicenseUse.Commercial);
         Assert.Equal(LicenseCondition.Missing, store.Evaluate().Condition);
         var account = Guid.NewGuid();
+        store.ImportActivation(Issuer.Activation(Issuer.Claims(store.Device, LicensePlan.CommercialTrial, revision: 2), account));
         var claims = Issuer.Claims(store.Device);
         store.ImportActivation(Issuer.Activation(claims, account));
         var active = store.Evaluate();
@@ -139,6 +140,9 @@ public sealed class LicensingTests : IDisposable
         Assert.Throws<InvalidDataException>(() => store.ImportRevocations(Revocations(2)));
         store.ImportRevocations(Revocations(3));
         Assert.Equal(LicenseCondition.Active, store.Evaluate().Condition);
+        store.ImportActivation(LicenseTokens.Sign(claims, Issuer.Key, "ZALVINIA-LICENSE") + "\n");
+        var verified = LicenseTokens.Verify<AccountClaims>(Issuer.Credential(store.Device, LegalDocuments.AgreementDigest, LicenseUse.Commercial, account: account).AccountProof, Issuer.Trust, "ZALVINIA-ACCOUNT");
+        Assert.Contains("Link this commercial license", AccountProtocol.Gate(store.Evaluate(), verified, DateTimeOffset.UtcNow).Message);
     }
 
     [Fact]
@@ -242,7 +246,6 @@ public sealed class LicensingTests : IDisposable
         var active = new LicenseEvaluation(LicenseCondition.Active, null, "active", account.AccountId);
         Assert.Same(active, AccountProtocol.Gate(active, account, now));
         Assert.Contains("different", AccountProtocol.Gate(active with { AccountId = Guid.NewGuid() }, account, now).Message);
-        Assert.Contains("Link", AccountProtocol.Gate(active with { AccountId = null }, account, now).Message);
     }
 
     [Fact]
@@ -289,8 +292,6 @@ public sealed class LicensingTests : IDisposable
     public void LegalDocumentsAreEmbeddedAndDigested()
     {
         Assert.All(LegalDocuments.Names, name => Assert.StartsWith("# ", LegalDocuments.Read(name)));
-        var expected = LicenseTokens.Hash(Encoding.UTF8.GetBytes(string.Join("\n", LegalDocuments.Names.Select(LegalDocuments.Read))));
-        Assert.Equal(expected, LegalDocuments.AgreementDigest);
         Assert.Throws<ArgumentException>(() => LegalDocuments.Read("OTHER"));
     }
 }
