@@ -28,9 +28,14 @@ public partial class MainWindow : Window
             PracticeInput.CaretIndex = PracticeInput.Text.Length;
             PracticeInput.Focus();
         };
-        // An IME composition is handed to the view model only once it is committed.
+        // An IME composition is handed to the view model only once it is committed, and then once
+        // after the box has applied it, since no TextChanged follows when nothing changes.
         TextCompositionManager.AddPreviewTextInputStartHandler(PracticeInput, (_, _) => { composing = true; model.Composition(true); });
-        TextCompositionManager.AddPreviewTextInputHandler(PracticeInput, (_, _) => { composing = false; model.Composition(false); });
+        TextCompositionManager.AddPreviewTextInputHandler(PracticeInput, (_, _) =>
+        {
+            composing = false; model.Composition(false);
+            Dispatcher.InvokeAsync(() => PracticeInputChanged(PracticeInput, null!));
+        });
         timer.Tick += async (_, _) => await model.Tick();
         timer.Start();
     }
