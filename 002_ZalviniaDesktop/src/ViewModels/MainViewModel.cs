@@ -108,7 +108,7 @@ public sealed class MainViewModel : Observable
         StartModeCommand = Command(p => StartPractice(p is PracticeMode mode ? mode.Id : p?.ToString() ?? "free"));
         StartLessonCommand = Command(p => StartPractice("lesson", (p as LessonCard)?.Lesson));
         RecommendCommand = Command(d => StartPractice(Recommendation?.Mode ?? "lesson", curriculum.Find(Recommendation?.LessonId)));
-        FreshCommand = Command(async d => { if (Run is null) return; await store.DiscardDraft(Data!.Profile.Id); await StartPractice(Run.Options.Mode, curriculum.Find(Run.Options.LessonId)); });
+        FreshCommand = Command(async d => { if (Run is null) return; await StartPractice(Run.Options.Mode, curriculum.Find(Run.Options.LessonId)); await store.DiscardDraft(Data!.Profile.Id); });
         FinishCommand = Command(async d => { Run?.Finish(); UpdatePractice(); await SaveCompleted(); });
         ResumeCommand = Command(d => Resume());
         DiscardCommand = Command(async d => { await store.DiscardDraft(Data!.Profile.Id); recovery = null; Notify(nameof(RecoveryAvailable)); });
@@ -312,7 +312,7 @@ public sealed class MainViewModel : Observable
         Strict = Run.Options.Policy == "strict";
         Duration = Durations.First(x => x.Seconds == Run.Options.Duration);
         PracticeLevel = TrainingLevels.All[Run.Options.Difficulty - 1];
-        composing = false; recovery = null; Page = "Practice"; UpdatePractice();
+        composing = false; recovery = null; SaveStatus = ""; Page = "Practice"; UpdatePractice();
         Notify(nameof(RecoveryAvailable));
         FocusPractice?.Invoke();
         await Task.CompletedTask;
