@@ -9,12 +9,12 @@ public static class KeyPractice
     public const int ExercisesPerKey = 240;
     private static readonly ConcurrentDictionary<string, IReadOnlyList<Lesson>> Cache = new(StringComparer.Ordinal);
 
-    /// <summary>Every single-character key label on the layout's rows.</summary>
+    /// <summary>Every single-character key label on the layout's rows, except the backspace glyph, which deletes rather than types.</summary>
     public static IReadOnlyList<string> Keys(string layout)
     {
         // Validating here also guards ForKey and Find, which both call Keys.
         if (layout is not ("QWERTY" or "AZERTY" or "DVORAK")) throw new ArgumentException("Choose a supported keyboard layout.");
-        return KeyboardCatalog.Rows(layout).SelectMany(row => row.Split('|')).Where(key => key.Length == 1).Distinct().ToArray();
+        return KeyboardCatalog.Rows(layout).SelectMany(row => row.Split('|')).Where(key => key.Length == 1 && key != "⌫").Distinct().ToArray();
     }
 
     public static IReadOnlyList<Lesson> ForKey(string layout, string key)
