@@ -3,11 +3,11 @@ using Zalvinia.Domain;
 
 namespace Zalvinia.Desktop.ViewModels;
 
-/// <summary>Карточка уровня в каталоге упражнений.</summary>
+/// <summary>A training level's card in the learning path.</summary>
 public sealed record TrainingLevelCard(TrainingLevel Level, TrainingProgress? Progress);
 
-/// <summary>Карточка награды.</summary>
+/// <summary>An achievement's card.</summary>
 public sealed record AwardCard(string Icon, string Title, string Description, int Percent, string Status);
 
-/// <summary>Элемент мини-графика на панели статистики.</summary>
+/// <summary>One day's bar in the overview's weekly chart.</summary>
 public sealed record ChartBar(string Day, double Height, string Label);
