@@ -1,6 +1,4 @@
-using System.Text.Json;
 using Zalvinia.Domain;
-using Zalvinia.Engine;
 
 namespace Zalvinia.Application;
 

@@ -1,7 +1,5 @@
-using System.Reflection;
 using System.Text.Json;
 using Zalvinia.Domain;
-using Zalvinia.Engine;
 namespace Zalvinia.Application;
 public sealed class Curriculum
 {

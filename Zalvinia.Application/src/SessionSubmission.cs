@@ -1,5 +1,4 @@
 using Zalvinia.Domain;
-using Zalvinia.Engine;
 
 namespace Zalvinia.Application;
 

@@ -1,7 +1,5 @@
 using System.Data;
-using System.Data.Common;
 using System.Globalization;
-using System.Linq;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Zalvinia.Application;

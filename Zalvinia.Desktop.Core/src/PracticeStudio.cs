@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Zalvinia.Application;
 using Zalvinia.Domain;
 using Zalvinia.Engine;

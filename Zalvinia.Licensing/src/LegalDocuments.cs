@@ -1,6 +1,5 @@
 namespace Zalvinia.Licensing;
 
-using System.Reflection;
 using System.Text;
 
 /// <summary>Canonical embedded legal documents and their deterministic digest.</summary>

@@ -1,10 +1,6 @@
 namespace Zalvinia.Desktop.Controls;
 
-using System.Windows;
 using System.Windows.Controls;
-using Zalvinia.Application;
-using Zalvinia.Desktop.ViewModels;
-using Zalvinia.Domain;
 
 /// <summary>
 /// Learning route surface: training level, scenario topic, unit, progress and

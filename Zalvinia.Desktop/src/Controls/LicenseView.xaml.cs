@@ -1,7 +1,6 @@
 namespace Zalvinia.Desktop.Controls;
 
 using System.ComponentModel;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Zalvinia.Desktop.ViewModels;

@@ -1,13 +1,7 @@
-using System;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Runtime;
-using System.Windows.Markup;
 using Zalvinia.Engine;
 namespace Zalvinia.Desktop.Controls {
     public sealed class PassageView : TextBlock {

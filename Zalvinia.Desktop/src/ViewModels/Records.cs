@@ -1,5 +1,4 @@
 using Zalvinia.Application;
-using Zalvinia.Domain;
 
 namespace Zalvinia.Desktop.ViewModels;
 
