@@ -94,7 +94,7 @@ public static class KeyGuidanceCatalog
             // unlisted, such as "+", "-" and newline, falls to the pinky.
             var column = character switch { '7' or '4' or '1' => 3, '8' or '5' or '2' or '/' => 2, '9' or '6' or '3' or '*' or '.' => 1, '0' => 4, _ => 0 };
             var anchor = column switch { 3 => "4", 2 => "5", 1 => "6", 4 => "0", _ => "Enter" };
-            map[character.ToString()] = new(character.ToString(), character.ToString(), "Right", column, new[] { "pinky", "ring finger", "middle finger", "index finger", "thumb" }[column], anchor, "Use the numeric keypad. Return to " + anchor + " after the keystroke.", null);
+            map[character.ToString()] = new(character.ToString(), character.ToString(), "Right", column, FingerNames[column], anchor, "Use the numeric keypad. Return to " + anchor + " after the keystroke.", null);
         }
         map[" "] = new(" ", " ", "Both", 4, "thumb", null, "Use either thumb on the space bar between number groups.", null);
         // Calling Find("Backspace", ...) here goes through ForLayout, so it relies on Layouts

@@ -32,7 +32,7 @@ public sealed class HandCoach : FrameworkElement
     {
         // Design canvas holds two 1086-wide hands with a 140 gap (2312 wide) and 1530 tall,
         // leaving room under the 1448-tall artwork for the caption at 1460.
-        const double w = 1086 * 2 + 140, h = 1530;
+        const double w = HandArtwork.Width * 2 + 140, h = 1530;
         double scale = Math.Min(ActualWidth / w, ActualHeight / h);
         // Zero size before layout gives a zero scale, so nothing is drawn.
         if (scale <= 0) return;
@@ -50,7 +50,7 @@ public sealed class HandCoach : FrameworkElement
         var artwork = new ImageBrush(hand)
         {
             ViewportUnits = BrushMappingMode.Absolute,
-            Viewport = new(0, 0, 1086, 1448),
+            Viewport = new(0, 0, HandArtwork.Width, HandArtwork.Height),
             Stretch = Stretch.Fill
         };
         Brush labelBrush = TryFindResource("MutedBrush") as Brush ?? Brushes.Gray;
@@ -59,13 +59,13 @@ public sealed class HandCoach : FrameworkElement
         {
             bool right = side == 1;
             string label = right ? "Right" : "Left";
-            dc.PushTransform(new TranslateTransform(side * (1086 + 140), 0));
+            dc.PushTransform(new TranslateTransform(side * (HandArtwork.Width + 140), 0));
             // The right hand mirrors the left artwork horizontally about its 1086-wide box, so
             // only one bitmap is needed.
-            if (right) dc.PushTransform(new MatrixTransform(-1, 0, 0, 1, 1086, 0));
+            if (right) dc.PushTransform(new MatrixTransform(-1, 0, 0, 1, HandArtwork.Width, 0));
 
             dc.PushOpacityMask(fade);
-            dc.DrawImage(hand, new(0, 0, 1086, 1448));
+            dc.DrawImage(hand, new(0, 0, HandArtwork.Width, HandArtwork.Height));
             dc.Pop();
 
             var highlights = new List<(int Finger, Color Color)>();
@@ -94,7 +94,7 @@ public sealed class HandCoach : FrameworkElement
             foreach ((int finger, Color color) in highlights)
             {
                 FingerArtwork fingerArtwork = HandArtwork.Fingers[finger];
-                Point p = new(right ? 1086 - fingerArtwork.X : fingerArtwork.X, fingerArtwork.Y);
+                Point p = new(right ? HandArtwork.Width - fingerArtwork.X : fingerArtwork.X, fingerArtwork.Y);
                 var badge = new SolidColorBrush(color);
                 dc.DrawEllipse(null, new(badge, 6) { DashStyle = DashStyles.Dash }, p, 76, 76);
                 dc.DrawEllipse(badge, new(Brushes.White, 5), p, 44, 44);
@@ -106,7 +106,7 @@ public sealed class HandCoach : FrameworkElement
 
             var caption = new FormattedText(label.ToUpperInvariant() + " HAND", CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                 new("Segoe UI"), 39, labelBrush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            dc.DrawText(caption, new((1086 - caption.Width) / 2, 1460));
+            dc.DrawText(caption, new((HandArtwork.Width - caption.Width) / 2, 1460));
             // Pops the per-side translation pushed at the top of the loop.
             dc.Pop();
         }
