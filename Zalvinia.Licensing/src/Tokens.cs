@@ -36,11 +36,11 @@ public static class LicenseTokens
     {
         if (type is not ("ZALVINIA-LICENSE" or "ZALVINIA-REVOCATIONS" or "ZALVINIA-LEDGER" or "ZALVINIA-LICENSE-ACCOUNT"))
             throw new ArgumentException("Unknown signed document type.");
-        var public_key = PublicKey(key);
-        var header = Encode(JsonSerializer.SerializeToUtf8Bytes(new Header("ES256", type, public_key.Id), Json));
+        var publicKey = PublicKey(key);
+        var header = Encode(JsonSerializer.SerializeToUtf8Bytes(new Header("ES256", type, publicKey.Id), Json));
         var payload = Encode(JsonSerializer.SerializeToUtf8Bytes(claims, Json));
-        var signing_input = header + "." + payload;
-        return signing_input + "." + Encode(key.SignData(Encoding.ASCII.GetBytes(signing_input),
+        var signingInput = header + "." + payload;
+        return signingInput + "." + Encode(key.SignData(Encoding.ASCII.GetBytes(signingInput),
             HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
     }
 

@@ -130,7 +130,7 @@ public sealed class KeyboardGuide : UserControl
                     string key = label == "⌫" ? "Backspace" : label == "Enter" ? "\n" : label == "Tab" ? "\t" : label;
                     // The first Shift in a row belongs to the left hand and any later one to the
                     // right; the other keys take their hand from the layout catalog.
-                    string hand = label == "Shift" ? (i == 0 ? "Left" : "Right") : KeyboardCatalog.Position(key, Layout).Item1;
+                    string hand = label == "Shift" ? (i == 0 ? "Left" : "Right") : KeyboardCatalog.Position(key, Layout).Hand;
                     // Multi-character labels such as Shift or Enter get 1.5 star widths against 1
                     // for single characters.
                     panel.ColumnDefinitions.Add(new() { Width = new(label.Length > 1 ? 1.5 : 1, GridUnitType.Star) });
