@@ -251,7 +251,7 @@ public sealed class MainViewModel : Observable
         {
             recovery = await store.LoadDraft(Data.Profile.Id);
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException)
         {
             recovery = null;
             Status = "An unfinished draft could not be unlocked by this Windows account. Saved results are intact.";
@@ -279,7 +279,7 @@ public sealed class MainViewModel : Observable
         var focus = mode == "finger" ? KeyboardCatalog.FingerKeys(ChosenLayout, Finger.Number) : null;
         if (mode is "weak" or "adaptive")
         {
-            var analysis = await store.Overview("device", profileId: Data!.Profile.Id, filter: new HistoryFilter(0, "keyboard", ChosenLayout));
+            var analysis = await store.Overview(LocalLearningStore.Owner, profileId: Data!.Profile.Id, filter: new HistoryFilter(0, "keyboard", ChosenLayout));
             // Weak-key focus: up to five keys with at least 3 attempts and at least one error, in
             // the order the overview returns them; with none, focus is an empty string.
             focus = string.Concat(analysis.Keys.Where(x => x.Attempts >= 3 && x.Errors > 0).Take(5).Select(x => x.Key));
@@ -397,7 +397,7 @@ public sealed class MainViewModel : Observable
     {
         // Guards against re-entry and against saving a run that is unfinished or has no attempts;
         // the saving flag covers the window before saveTask is replaced.
-        if (!saving && Run is { Finished: true } && Run.Attempts > 0) { } else return;
+        if (saving || Run is not { Finished: true, Attempts: > 0 }) return;
         // Once the status reads "Saved…", the result is already stored; a later call (for example
         // from the next Tick) must not submit it again.
         if (SaveStatus.StartsWith("Saved", StringComparison.Ordinal)) { return; }
@@ -411,7 +411,7 @@ public sealed class MainViewModel : Observable
         pending ??= Run.Submission();
         try
         {
-            var saved = await store.SaveSession("device", pending);
+            var saved = await store.SaveSession(LocalLearningStore.Owner, pending);
             SaveStatus = $"Saved on this device · {saved.Xp} XP" + (saved.Passed ? " · lesson completed" : "");
             // pending is cleared only after the store accepted the session; on failure it stays in
             // memory, and profile switching, creating profiles and starting practice all stay
@@ -746,8 +746,8 @@ public sealed class MainViewModel : Observable
     {
         if (Data is null) return;
         var filter = new HistoryFilter(ReportDays, "keyboard", ReportLayout);
-        Report = await store.Overview("device", profileId: Data.Profile.Id, filter: filter);
-        var page = await store.History("device", profileId: Data.Profile.Id, filter: filter, page: reportPage);
+        Report = await store.Overview(LocalLearningStore.Owner, profileId: Data.Profile.Id, filter: filter);
+        var page = await store.History(LocalLearningStore.Owner, profileId: Data.Profile.Id, filter: filter, page: reportPage);
         HistoryTotal = page.Total;
         History.Clear();
         foreach (var session in page.Items) History.Add(session);
@@ -767,12 +767,12 @@ public sealed class MainViewModel : Observable
         // A JSON round trip gives an independent copy, so the current profile in Data is not
         // edited unless the save succeeds.
         var profile = System.Text.Json.JsonSerializer.Deserialize<LearnerProfile>(
-            System.Text.Json.JsonSerializer.Serialize(Data!.Profile) )!;
+            System.Text.Json.JsonSerializer.Serialize(Data!.Profile))!;
         profile.Name = ProfileName.Trim();
         profile.DailyGoalMinutes = DailyGoal;
         profile.Layout = ChosenLayout;
         profile.Theme = ChosenTheme;
-        await store.SaveProfile("device", profile); await Reload(); Status = "Your preferences are saved on this device.";
+        await store.SaveProfile(LocalLearningStore.Owner, profile); await Reload(); Status = "Your preferences are saved on this device.";
     }
 
     private async Task AddProfile()
@@ -783,7 +783,7 @@ public sealed class MainViewModel : Observable
         // At most six local profiles per device.
         if (Data!.Profiles.Count >= 6) { ProfileFormError = "This device already has six local profiles."; return; }
         await Checkpoint();
-        var profile = await store.SaveProfile("device", new()
+        var profile = await store.SaveProfile(LocalLearningStore.Owner, new()
         { Name = NewProfileName.Trim(), Layout = NewProfileLayout, Theme = ChosenTheme, DailyGoalMinutes = NewProfileGoal });
         await store.SetActive(profile.Id); Run = null; IsCreatingProfile = false; ProfileFormError = "";
         await Reload(); Status = $"{profile.Name}'s profile is ready. Their practice history starts separately.";
@@ -798,10 +798,8 @@ public sealed class MainViewModel : Observable
             FileName = "zalvinia-desktop-progress.json"
         };
         if (dialog.ShowDialog() != true) return;
-        var destination = dialog.FileName;
-        var json = await store.ExportJson();
         // Overwrites the chosen file; the export text comes entirely from the store.
-        await File.WriteAllTextAsync(destination, json);
+        await File.WriteAllTextAsync(dialog.FileName, await store.ExportJson());
         Status = "Your local profiles and saved results were exported. Unfinished draft text is excluded.";
     }
 }
