@@ -75,10 +75,8 @@ public static class TrainingLevels
         if (recent.Length == 0) return 1;
         var speed = recent.Average(x => x.NetWpm); var accuracy = recent.Average(x => x.Accuracy);
         // Picks the highest level whose target is within reach: at least 80% of its speed and no
-        // more than one point below its accuracy. For example, an average of 26 WPM at 95% meets
-        // level 3 (20 × 0.8 = 16, 94 − 1 = 93) but misses level 4 (30 × 0.8 = 24 is met, but 95 −
-        // 1 = 94 is not below 95 by enough only if accuracy were under 94; here 95 ≥ 94, so level
-        // 4 is reached).
+        // more than one point below its accuracy. For example, an average of 26 WPM at 95% reaches
+        // level 4 (30 × 0.8 = 24, 95 − 1 = 94) but not level 5 (35 × 0.8 = 28).
         return All.Where(x => speed >= x.TargetWpm * .8 && accuracy >= x.TargetAccuracy - 1).Select(x => x.Number).DefaultIfEmpty(1).Max();
     }
 
