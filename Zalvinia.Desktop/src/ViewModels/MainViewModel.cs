@@ -747,7 +747,7 @@ public sealed class MainViewModel : Observable
         if (Data is null) return;
         var filter = new HistoryFilter(ReportDays, "keyboard", ReportLayout);
         Report = await store.Overview(LocalLearningStore.Owner, profileId: Data.Profile.Id, filter: filter);
-        var page = await store.History(LocalLearningStore.Owner, profileId: Data.Profile.Id, filter: filter, page: reportPage);
+        var page = await store.History(LocalLearningStore.Owner, profileId: Data.Profile.Id, filter: filter, page: reportPage, pageSize: 20);
         HistoryTotal = page.Total;
         History.Clear();
         foreach (var session in page.Items) History.Add(session);
